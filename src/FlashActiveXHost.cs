@@ -1,10 +1,67 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 
 namespace PritaTia {
+  /// <summary>
+  /// Hosts the Flash player control. Player members are reached on GetOcx() by late binding, as
+  /// FlashRuntimeBootstrap does, so no interop assembly is needed.
+  /// </summary>
+  internal sealed class FlashActiveXHost:AxHost {
+    private ConnectionPointCookie cookie;
+    private FlashContextMenuFilter menuFilter;
+    internal event Action<string,string> FSCommand;
+
+    internal FlashActiveXHost():base("d27cdb6e-ae6d-11cf-96b8-444553540000") {}
+
+    protected override void CreateSink() {
+      cookie=new ConnectionPointCookie(GetOcx(),new FlashEventSink(this),typeof(IShockwaveFlashEvents));
+    }
+
+    protected override void DetachSink() {
+      if(cookie!=null) {cookie.Disconnect();cookie=null;}
+    }
+
+    internal void RaiseFSCommand(string command,string args) {
+      if(FSCommand!=null)FSCommand(command,args);
+    }
+
+    private object Invoke(string name,BindingFlags flags,params object[] args) {
+      object ocx=GetOcx();
+      return ocx.GetType().InvokeMember(name,flags,null,ocx,args);
+    }
+
+    internal string WindowMode {set {Invoke("WMode",BindingFlags.SetProperty,value);}}
+    internal string Quality {set {Invoke("Quality2",BindingFlags.SetProperty,value);}}
+    internal string FlashVars {set {Invoke("FlashVars",BindingFlags.SetProperty,value);}}
+    internal string Movie {set {Invoke("Movie",BindingFlags.SetProperty,value);}}
+    internal int PercentLoaded {get {return Convert.ToInt32(Invoke("PercentLoaded",BindingFlags.InvokeMethod));}}
+    internal void Play() {Invoke("Play",BindingFlags.InvokeMethod);}
+    internal void LoadMovie(string url) {Invoke("LoadMovie",BindingFlags.InvokeMethod,0,url);}
+
+    /// <summary>
+    /// The player's Zoom takes the share of the stage to show: 0 restores the whole stage, and 80
+    /// shows 80 %, which magnifies the scene to 125 %.
+    /// </summary>
+    internal void Zoom(int percent) {
+      Invoke("Zoom",BindingFlags.InvokeMethod,0);
+      if(percent!=100)Invoke("Zoom",BindingFlags.InvokeMethod,(int)Math.Round(10000.0/percent));
+    }
+
+    protected override void OnHandleCreated(EventArgs e) {
+      base.OnHandleCreated(e);
+      if(menuFilter==null) {menuFilter=new FlashContextMenuFilter(this);Application.AddMessageFilter(menuFilter);}
+    }
+
+    protected override void OnHandleDestroyed(EventArgs e) {
+      if(menuFilter!=null) {Application.RemoveMessageFilter(menuFilter);menuFilter=null;}
+      base.OnHandleDestroyed(e);
+    }
+  }
+
   [ClassInterface(ClassInterfaceType.None)]
   [ComVisible(true)]
   internal sealed class FlashEventSink:IShockwaveFlashEvents {

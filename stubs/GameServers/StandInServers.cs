@@ -64,10 +64,10 @@ namespace GameServers {
                 while (listener.IsListening) {
                     HttpListenerContext context;
                     try { context = listener.GetContext(); } catch (Exception) { return; }
-                    ThreadPool.QueueUserWorkItem(delegate {
+                    new Thread(delegate() {
                         try { handler(context); }
                         catch (Exception error) { Json(context, 500, Reply(500, error.Message)); }
-                    });
+                    }) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true };
             thread.Start();

@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using GameServers;
+using PritaTia;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GalnoTec.Tests {
+    /// <summary>The stand-in servers, started in the test process for one test class.</summary>
+    public sealed class Servers : IDisposable {
+        // The launcher blocks pool threads on its requests, as it does on Windows.
+        static Servers() { ThreadPool.SetMinThreads(32, 32); }
+        internal readonly StandInServers Running = StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www"));
+        public void Dispose() { Running.Dispose(); }
+    }
+
+    internal static class Ui {
+        internal static string LauncherFolder {
+            get {
+                return typeof(Ui).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "LauncherFolder").Value;
+            }
+        }
+
+        /// <summary>
+        /// Runs a scenario on its own UI thread and pumps its messages until the scenario ends,
+        /// as the launcher's message loop would.
+        /// </summary>
+        internal static void Run(Func<Task> scenario, int seconds = 90) {
+            Exception failure = null;
+            Thread thread = new Thread(delegate() {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                // Program.Main catches UI-thread exceptions once its checks pass. Under Mono the
+                // user32 entry points the controls call are missing (see PROJECT.md); anything
+                // else fails the scenario.
+                ThreadExceptionEventHandler caught = delegate(object sender, ThreadExceptionEventArgs e) {
+                    if (!(e.Exception is EntryPointNotFoundException) && failure == null) failure = e.Exception;
+                };
+                Application.ThreadException += caught;
+                Task task = scenario();
+                DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(5); }
+                if (!task.IsCompleted) failure = failure ?? new TimeoutException("scenario did not finish");
+                else if (task.IsFaulted) failure = task.Exception.GetBaseException();
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
+                Application.ThreadException -= caught;
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        internal static async Task Until(Func<bool> condition, string what, int seconds = 20) {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition()) {
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("waited for " + what);
+                await Task.Delay(20);
+            }
+        }
+
+        internal static IEnumerable<Control> All(Control root) {
+            foreach (Control child in root.Controls) {
+                yield return child;
+                foreach (Control inner in All(child)) yield return inner;
+            }
+        }
+
+        internal static T Find<T>(Control root, Func<T, bool> match) where T : Control {
+            return All(root).OfType<T>().First(match);
+        }
+
+        internal static Button Button(Control root, string text) { return Find<Button>(root, b => b.Text == text && b.Visible); }
+
+        internal static TextBox Box(Control root, string name) { return Find<TextBox>(root, b => b.AccessibleName == name); }
+
+        /// <summary>
+        /// Answers the next window that matches, the way a person would, once it is shown; a
+        /// modal dialog's own message loop keeps this timer running.
+        /// </summary>
+        internal static void WhenShown(Func<Form, bool> match, Action<Form> answer) {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += delegate {
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
+                if (form == null) return;
+                timer.Dispose();
+                answer(form);
+            };
+            timer.Start();
+        }
+
+        internal static void WhenShown<T>(Action<T> answer) where T : Form { WhenShown(f => f is T, f => answer((T)f)); }
+
+        /// <summary>Answers the next message box with the button that gives result, and keeps its text.</summary>
+        internal static void AnswerMessage(DialogResult result, List<string> texts = null) {
+            WhenShown(f => f.GetType().Name == "MessageBoxForm", f => {
+                if (texts != null) texts.Add(string.Join("\n", All(f).Select(c => c.Text).Concat(new[] { f.Text, MessageText(f) })));
+                Find<Button>(f, b => b.DialogResult == result).PerformClick();
+            });
+        }
+
+        private static string MessageText(Form form) {
+            FieldInfo field = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            return field == null ? "" : Convert.ToString(field.GetValue(form));
+        }
+
+        /// <summary>Opens the launcher window as Program.Main does after its checks.</summary>
+        internal static async Task<ReferenceMainForm> OpenLauncher() {
+            ReferenceMainForm form = new ReferenceMainForm();
+            form.Show();
+            Label status = Status(form);
+            await Until(() => status.Text != "正在连接本地服务…", "environment status");
+            return form;
+        }
+
+        internal static Label Status(Form form) {
+            return (Label)typeof(ReferenceMainForm).GetField("statusLabel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        /// <summary>
+        /// The letters a person reads off the captcha the form shows. The form keeps the shown
+        /// challenge's id to itself, so it is read from the field the form submits.
+        /// </summary>
+        internal static string CaptchaShown(Servers servers, object form, string idField) {
+            string id = (string)form.GetType().GetField(idField, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            return servers.Running.CaptchaAnswer(id);
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -29,33 +30,51 @@ namespace GalnoTec.Tests {
             }
         }
 
+        private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+        private static Exception failure;
+
         /// <summary>
-        /// Runs a scenario on its own UI thread and pumps its messages until the scenario ends,
-        /// as the launcher's message loop would.
+        /// One UI thread for the whole run, as the launcher has one; Mono's Windows Forms keeps
+        /// its message queue with the first thread that used it.
         /// </summary>
-        internal static void Run(Func<Task> scenario, int seconds = 90) {
-            Exception failure = null;
+        static Ui() {
             Thread thread = new Thread(delegate() {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 // Program.Main catches UI-thread exceptions once its checks pass. Under Mono the
                 // user32 entry points the controls call are missing (see PROJECT.md); anything
                 // else fails the scenario.
-                ThreadExceptionEventHandler caught = delegate(object sender, ThreadExceptionEventArgs e) {
+                Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e) {
                     if (!(e.Exception is EntryPointNotFoundException) && failure == null) failure = e.Exception;
                 };
-                Application.ThreadException += caught;
-                Task task = scenario();
-                DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(5); }
-                if (!task.IsCompleted) failure = failure ?? new TimeoutException("scenario did not finish");
-                else if (task.IsFaulted) failure = task.Exception.GetBaseException();
-                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
-                Application.ThreadException -= caught;
-            });
+                foreach (Action action in Work.GetConsumingEnumerable()) action();
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
-            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        /// <summary>
+        /// Runs a scenario on the UI thread and pumps its messages until the scenario ends, as
+        /// the launcher's message loop would.
+        /// </summary>
+        internal static void Run(Func<Task> scenario, int seconds = 90) {
+            Exception result = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim()) {
+                Work.Add(delegate {
+                    failure = null;
+                    try {
+                        Task task = scenario();
+                        DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+                        while (!task.IsCompleted && failure == null && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(5); }
+                        if (failure != null) result = failure;
+                        else if (!task.IsCompleted) result = new TimeoutException("scenario did not finish");
+                        else if (task.IsFaulted) result = task.Exception.GetBaseException();
+                    } catch (Exception error) { result = error; }
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
+                    done.Set();
+                });
+                done.Wait();
+            }
+            if (result != null) ExceptionDispatchInfo.Capture(result).Throw();
         }
 
         internal static async Task Until(Func<bool> condition, string what, int seconds = 20) {
@@ -106,9 +125,10 @@ namespace GalnoTec.Tests {
             });
         }
 
+        /// <summary>The message a person reads; Mono's message box keeps it in a private field.</summary>
         private static string MessageText(Form form) {
-            FieldInfo field = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-            return field == null ? "" : Convert.ToString(field.GetValue(form));
+            return string.Join("\n", form.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                .Where(f => f.FieldType == typeof(string)).Select(f => Convert.ToString(f.GetValue(form))));
         }
 
         /// <summary>Opens the launcher window as Program.Main does after its checks.</summary>
@@ -124,13 +144,35 @@ namespace GalnoTec.Tests {
             return (Label)typeof(ReferenceMainForm).GetField("statusLabel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
+        /// <summary>Creates an account on the stand-in the way the registration page does.</summary>
+        internal static void Register(Servers servers, string account, string password) {
+            ApiClient api = new ApiClient(new LauncherConfig());
+            string id = MainForm.StringValue(MainForm.DictValue(api.GetCaptchaAsync().Result, "data"), "captchaId", "");
+            Dictionary<string, object> reply = api.RegisterAsync(account, password, "", id, servers.Running.CaptchaAnswer(id)).Result;
+            Assert.Equal(0, MainForm.IntValue(reply, "code", 1));
+        }
+
+        internal static string NewAccount() { return "u" + Guid.NewGuid().ToString("N").Substring(0, 10); }
+
+        /// <summary>Fills the login page and presses 进入忍界, entering the chosen server.</summary>
+        internal static async Task LogIn(Servers servers, ReferenceMainForm form, string account, string password, bool remember = true) {
+            Find<ComboBox>(form, c => c.AccessibleName == "游戏账号").Text = account;
+            Box(form, "密码").Text = password;
+            Find<CheckBox>(form, c => c.Text == "记住密码").Checked = remember;
+            await Until(() => CaptchaShown(servers, form, "loginCaptchaId") != null, "login captcha");
+            Box(form, "登录验证码").Text = CaptchaShown(servers, form, "loginCaptchaId").ToLowerInvariant();
+            WhenShown<ServerSelectForm>(f => Button(f, "进入游戏").PerformClick());
+            Button(form, "进入忍界").PerformClick();
+            await Until(() => Button(form, "进入忍界").Enabled, "login to finish");
+        }
+
         /// <summary>
         /// The letters a person reads off the captcha the form shows. The form keeps the shown
         /// challenge's id to itself, so it is read from the field the form submits.
         /// </summary>
         internal static string CaptchaShown(Servers servers, object form, string idField) {
             string id = (string)form.GetType().GetField(idField, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            return servers.Running.CaptchaAnswer(id);
+            return id.Length == 0 ? null : servers.Running.CaptchaAnswer(id);
         }
     }
 }

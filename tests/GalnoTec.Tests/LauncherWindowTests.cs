@@ -41,5 +41,101 @@ namespace GalnoTec.Tests {
                 Assert.Equal("四位字母，不分大小写", Ui.Find<NotebookChallenge>(form, c => c.Visible).Text);
             });
         }
+
+        [Fact]
+        public void Job05_LoginRemembersTheAccountAndReachesTheGameWindow() {
+            string account = Ui.NewAccount();
+            Ui.Register(servers, account, "secret1");
+            Ui.Run(async delegate {
+                ReferenceMainForm form = await Ui.OpenLauncher();
+                await Ui.LogIn(servers, form, account, "secret1");
+                // Mono cannot host the Flash control, so the last step, showing the game window,
+                // is the one the status line reports.
+                Assert.StartsWith("读取游戏运行配置失败", Ui.Status(form).Text);
+                Assert.Equal(1, ActiveCount(form));
+                Assert.Contains(account, Ui.Find<ComboBox>(form, c => c.AccessibleName == "游戏账号").Items.Cast<string>());
+                Assert.Equal(account, ReferenceSettings.Load().RecentAccounts[0]);
+                Assert.Equal("secret1", CredentialVault.Read(account));
+            });
+        }
+
+        [Fact]
+        public void Job05_FieldChecksWrongCaptchaAndWrongPasswordAreReported() {
+            string account = Ui.NewAccount();
+            Ui.Register(servers, account, "secret1");
+            Ui.Run(async delegate {
+                ReferenceMainForm form = await Ui.OpenLauncher();
+                Ui.Find<ComboBox>(form, c => c.AccessibleName == "游戏账号").Text = "ab";
+                Ui.Button(form, "进入忍界").PerformClick();
+                Assert.Equal("账号和密码均需为 3-32 位，并填写验证码。", Ui.Status(form).Text);
+                await Ui.LogIn(servers, form, account, "wrong-password");
+                Assert.Equal("账号验证失败：账号或密码错误。", Ui.Status(form).Text);
+                await Ui.Until(() => Ui.CaptchaShown(servers, form, "loginCaptchaId") != null, "fresh captcha");
+                Ui.Box(form, "密码").Text = "secret1";
+                Ui.Box(form, "登录验证码").Text = "ZZZZ";
+                Button login = Ui.Button(form, "进入忍界");
+                login.PerformClick();
+                await Ui.Until(() => login.Enabled, "login to finish");
+                Assert.Equal("账号验证失败：验证码错误或已过期，请刷新后重试。", Ui.Status(form).Text);
+                Assert.Equal(0, ActiveCount(form));
+            });
+        }
+
+        [Fact]
+        public void Job06_RegistrationReturnsToLoginPrefilled() {
+            string account = Ui.NewAccount();
+            Ui.Run(async delegate {
+                ReferenceMainForm form = await Ui.OpenLauncher();
+                Ui.Button(form, "创建账号").PerformClick();
+                await Ui.Until(() => Ui.CaptchaShown(servers, form, "registerCaptchaId") != null, "registration captcha");
+                Ui.Box(form, "注册账号").Text = account;
+                Ui.Box(form, "注册密码").Text = "secret1";
+                Ui.Box(form, "确认密码").Text = "secret1";
+                Ui.Box(form, "注册验证码").Text = Ui.CaptchaShown(servers, form, "registerCaptchaId");
+                Ui.Find<Button>(form, b => b.Text == "创建账号" && b.Parent.Visible && b.Parent != null && b.Parent.Parent != null && b.Parent.Parent.Parent != null && b.Height > 40).PerformClick();
+                await Ui.Until(() => Ui.Status(form).Text == "账号创建成功，请填写登录验证码进入游戏。", "registration");
+                Assert.Equal(account, Ui.Find<ComboBox>(form, c => c.AccessibleName == "游戏账号").Text);
+                Assert.Equal("secret1", Ui.Box(form, "密码").Text);
+                Assert.True(Ui.Button(form, "进入忍界").Visible);
+            });
+        }
+
+        [Fact]
+        public void Job07_SignedInRowLogsOutAndTheServerRevokesTheToken() {
+            string account = Ui.NewAccount();
+            Ui.Register(servers, account, "secret1");
+            Ui.Run(async delegate {
+                ReferenceMainForm form = await Ui.OpenLauncher();
+                await Ui.LogIn(servers, form, account, "secret1");
+                Ui.Button(form, "退出").PerformClick();
+                await Ui.Until(() => Ui.Status(form).Text.StartsWith("已退出账号") || Ui.Status(form).Text.StartsWith("本机账号已退出"), "logout");
+                Assert.Equal("已退出账号，请重新登录。", Ui.Status(form).Text);
+                Assert.Equal(0, ActiveCount(form));
+            });
+        }
+
+        [Fact]
+        public void Job08_SavedAccountFillsItsPasswordAndCanBeRemoved() {
+            string older = Ui.NewAccount(), recent = Ui.NewAccount();
+            ReferenceSettings settings = ReferenceSettings.Load();
+            settings.AddAccount(older); settings.AddAccount(recent); settings.Save();
+            CredentialVault.Store(older, "older-pass");
+            CredentialVault.Store(recent, "recent-pass");
+            Ui.Run(async delegate {
+                ReferenceMainForm form = await Ui.OpenLauncher();
+                ComboBox accounts = Ui.Find<ComboBox>(form, c => c.AccessibleName == "游戏账号");
+                // The most recent saved account is picked on opening, with its password.
+                Assert.Equal(recent, accounts.Text);
+                Assert.Equal("recent-pass", Ui.Box(form, "密码").Text);
+                accounts.SelectedIndex = accounts.Items.IndexOf(older);
+                Assert.Equal("older-pass", Ui.Box(form, "密码").Text);
+                Ui.Button(form, "移除记录").PerformClick();
+                Assert.DoesNotContain(older, accounts.Items.Cast<string>());
+                Assert.DoesNotContain(older, ReferenceSettings.Load().RecentAccounts);
+                Assert.Equal("", CredentialVault.Read(older));
+                Assert.Equal("recent-pass", CredentialVault.Read(recent));
+                Assert.Equal("已移除本机保存记录。", Ui.Status(form).Text);
+            });
+        }
     }
 }

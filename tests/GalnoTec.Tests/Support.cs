@@ -31,7 +31,6 @@ namespace GalnoTec.Tests {
         }
 
         private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
-        private static Exception failure;
 
         /// <summary>
         /// One UI thread for the whole run, as the launcher has one; Mono's Windows Forms keeps
@@ -40,11 +39,12 @@ namespace GalnoTec.Tests {
         static Ui() {
             Thread thread = new Thread(delegate() {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                // Program.Main catches UI-thread exceptions once its checks pass. Under Mono the
-                // user32 entry points the controls call are missing (see PROJECT.md); anything
-                // else fails the scenario.
+                // Under Mono the user32 entry points the controls call are missing (PROJECT.md);
+                // those are passed over. Anything else leaves the message where it was raised,
+                // as with UnhandledExceptionMode.ThrowException, and fails the scenario unless
+                // the launcher's own code handles it.
                 Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e) {
-                    if (!(e.Exception is EntryPointNotFoundException) && failure == null) failure = e.Exception;
+                    if (!(e.Exception is EntryPointNotFoundException)) ExceptionDispatchInfo.Capture(e.Exception).Throw();
                 };
                 foreach (Action action in Work.GetConsumingEnumerable()) action();
             }) { IsBackground = true };
@@ -60,13 +60,11 @@ namespace GalnoTec.Tests {
             Exception result = null;
             using (ManualResetEventSlim done = new ManualResetEventSlim()) {
                 Work.Add(delegate {
-                    failure = null;
                     try {
                         Task task = scenario();
                         DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
-                        while (!task.IsCompleted && failure == null && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(5); }
-                        if (failure != null) result = failure;
-                        else if (!task.IsCompleted) result = new TimeoutException("scenario did not finish");
+                        while (!task.IsCompleted && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(5); }
+                        if (!task.IsCompleted) result = new TimeoutException("scenario did not finish");
                         else if (task.IsFaulted) result = task.Exception.GetBaseException();
                     } catch (Exception error) { result = error; }
                     foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
@@ -162,8 +160,9 @@ namespace GalnoTec.Tests {
             await Until(() => CaptchaShown(servers, form, "loginCaptchaId") != null, "login captcha");
             Box(form, "登录验证码").Text = CaptchaShown(servers, form, "loginCaptchaId").ToLowerInvariant();
             WhenShown<ServerSelectForm>(f => Button(f, "进入游戏").PerformClick());
-            Button(form, "进入忍界").PerformClick();
-            await Until(() => Button(form, "进入忍界").Enabled, "login to finish");
+            Button login = Button(form, "进入忍界");
+            login.PerformClick();
+            await Until(() => login.Enabled, "login to finish");
         }
 
         /// <summary>

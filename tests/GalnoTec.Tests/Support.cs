@@ -118,15 +118,14 @@ namespace GalnoTec.Tests {
         /// <summary>Answers the next message box with the button that gives result, and keeps its text.</summary>
         internal static void AnswerMessage(DialogResult result, List<string> texts = null) {
             WhenShown(f => f.GetType().Name == "MessageBoxForm", f => {
-                if (texts != null) texts.Add(string.Join("\n", All(f).Select(c => c.Text).Concat(new[] { f.Text, MessageText(f) })));
-                Find<Button>(f, b => b.DialogResult == result).PerformClick();
+                if (texts != null) texts.Add(MessageText(f));
+                Find<Button>(f, b => b.Text == result.ToString()).PerformClick();
             });
         }
 
         /// <summary>The message a person reads; Mono's message box keeps it in a private field.</summary>
         private static string MessageText(Form form) {
-            return string.Join("\n", form.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
-                .Where(f => f.FieldType == typeof(string)).Select(f => Convert.ToString(f.GetValue(form))));
+            return Convert.ToString(form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form));
         }
 
         /// <summary>Opens the launcher window as Program.Main does after its checks.</summary>

@@ -67,6 +67,8 @@ namespace GalnoTec.Tests {
                         if (!task.IsCompleted) result = new TimeoutException("scenario did not finish");
                         else if (task.IsFaulted) result = task.Exception.GetBaseException();
                     } catch (Exception error) { result = error; }
+                    foreach (System.Windows.Forms.Timer timer in Answers.ToArray()) timer.Dispose();
+                    Answers.Clear();
                     foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
                     done.Set();
                 });
@@ -105,13 +107,18 @@ namespace GalnoTec.Tests {
         internal static void WhenShown(Func<Form, bool> match, Action<Form> answer) {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += delegate {
-                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !f.IsDisposed && match(f));
                 if (form == null) return;
+                Answers.Remove(timer);
                 timer.Dispose();
                 answer(form);
             };
+            Answers.Add(timer);
             timer.Start();
         }
+
+        /// <summary>Answers still waiting when a scenario ends; they end with it.</summary>
+        private static readonly List<System.Windows.Forms.Timer> Answers = new List<System.Windows.Forms.Timer>();
 
         internal static void WhenShown<T>(Action<T> answer) where T : Form { WhenShown(f => f is T, f => answer((T)f)); }
 
@@ -119,7 +126,8 @@ namespace GalnoTec.Tests {
         internal static void AnswerMessage(DialogResult result, List<string> texts = null) {
             WhenShown(f => f.GetType().Name == "MessageBoxForm", f => {
                 if (texts != null) texts.Add(MessageText(f));
-                Find<Button>(f, b => b.Text == result.ToString()).PerformClick();
+                // The button captions follow the locale; the result is what a click gives.
+                f.DialogResult = result;
             });
         }
 

@@ -157,7 +157,7 @@ namespace GalnoTec.Tests {
             Assert.EndsWith(LauncherConfig.PortalLotteryUrl, messages[0]);
             Assert.EndsWith(LauncherConfig.PortalSponsorUrl, messages[1]);
             Assert.EndsWith(LauncherConfig.PortalBaseUrl, messages[2]);
-            using (System.Net.WebClient client = new System.Net.WebClient())
+            using (System.Net.WebClient client = new System.Net.WebClient { Encoding = System.Text.Encoding.UTF8 })
                 Assert.Contains("本地官网", client.DownloadString(LauncherConfig.PortalLotteryUrl));
         }
 

@@ -82,6 +82,21 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
+        public void AtMostTwoAccountsAreSignedInAtOnce() {
+            string[] accounts = { Ui.NewAccount(), Ui.NewAccount(), Ui.NewAccount() };
+            foreach (string account in accounts) Ui.Register(servers, account, "secret1");
+            Ui.Run(async delegate {
+                ReferenceMainForm form = await Ui.OpenLauncher();
+                await Ui.LogIn(servers, form, accounts[0], "secret1");
+                await Ui.LogIn(servers, form, accounts[1], "secret1");
+                Assert.Equal(2, ActiveCount(form));
+                await Ui.LogIn(servers, form, accounts[2], "secret1");
+                Assert.Equal("最多同时登录 2 个账号，请先关闭一个游戏窗口。", Ui.Status(form).Text);
+                Assert.Equal(2, ActiveCount(form));
+            });
+        }
+
+        [Fact]
         public void Job06_RegistrationReturnsToLoginPrefilled() {
             string account = Ui.NewAccount();
             Ui.Run(async delegate {

@@ -201,9 +201,16 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job18_CommunityBadgeCopiesTheGroupNumber() {
+        public void Job18_PosterTurnsAndTheBadgeCopiesTheGroupNumber() {
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
+                ClassicPoster poster = Ui.Find<ClassicPoster>(form, p => true);
+                Assert.Equal("一乐开张啦，鸣人和雏田的一乐拉面，第1张，共3张", poster.AccessibleDescription);
+                Ui.Find<Button>(poster, b => b.AccessibleName == "上一张海报").PerformClick();
+                Assert.Equal("雪夜来信，卡卡西与帕克 · 木叶邮便屋，第3张，共3张", poster.AccessibleDescription);
+                Ui.Find<Button>(poster, b => b.AccessibleName == "下一张海报").PerformClick();
+                Ui.Find<Button>(poster, b => b.AccessibleName == "下一张海报").PerformClick();
+                Assert.Equal("沙子捏的小狸猫，我爱罗与手鞠 · 砂隐村，第2张，共3张", poster.AccessibleDescription);
                 CommunityBadge badge = Ui.Find<CommunityBadge>(form, b => true);
                 badge.PerformClick();
                 Assert.EndsWith("群号已复制", badge.AccessibleName);

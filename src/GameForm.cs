@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace PritaTia {
@@ -16,11 +15,6 @@ namespace PritaTia {
     private const int GetMinMax=0x0024;
     private const int DpiChangedMessage=0x02E0;
     private static readonly string[] FlashQualities={"Best","High","Low"};
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MinMaxInfo {
-      internal Point reserved,maxSize,maxPosition,minTrackSize,maxTrackSize;
-    }
 
     private readonly LaunchDescriptor launch;
     private readonly string accountUrl;
@@ -182,11 +176,6 @@ namespace PritaTia {
       }
     }
 
-    private static Point MousePoint(IntPtr position) {
-      long value=position.ToInt64();
-      return new Point(unchecked((short)value),unchecked((short)(value>>16)));
-    }
-
     /// <summary>
     /// Win32 hit-test codes as the launcher window gives them: edges 10–17 in Normal state, 3 on
     /// the caption's system icon, 2 on the rest of the caption bar and 1 elsewhere.
@@ -219,18 +208,11 @@ namespace PritaTia {
       }
       base.WndProc(ref m);
       if(m.Msg==NonClientHitTest) {
-        int result=WindowHit(MousePoint(m.LParam));
+        int result=WindowHit(ReferenceMainForm.MousePoint(m.LParam));
         if(result!=0) {m.Result=new IntPtr(result);return;}
       }
       // A maximized borderless window fills the working area, so the taskbar stays visible.
-      if(m.Msg==GetMinMax && m.LParam!=IntPtr.Zero) {
-        MinMaxInfo info=(MinMaxInfo)Marshal.PtrToStructure(m.LParam,typeof(MinMaxInfo));
-        Screen screen=Screen.FromHandle(m.HWnd);
-        Rectangle work=screen.WorkingArea;
-        info.maxSize=new Point(work.Width,work.Height);
-        info.maxPosition=new Point(work.Left-screen.Bounds.Left,work.Top-screen.Bounds.Top);
-        Marshal.StructureToPtr(info,m.LParam,false);
-      }
+      if(m.Msg==GetMinMax && m.LParam!=IntPtr.Zero)ReferenceMainForm.FitMaximizedToWorkArea(ref m);
     }
 
     protected override void Dispose(bool disposing) {

@@ -788,7 +788,7 @@ namespace PritaTia {
         /// Each coordinate is cast through short so that positions on monitors left of or above the
         /// primary one stay negative.
         /// </summary>
-        static Point MousePoint(IntPtr position) {
+        internal static Point MousePoint(IntPtr position) {
             long value = position.ToInt64();
             return new Point(unchecked((short)value), unchecked((short)(value >> 16)));
         }
@@ -866,14 +866,19 @@ namespace PritaTia {
             // Maximizing a borderless window must fill the monitor's working area, not its full
             // bounds, so the taskbar stays visible. maxPosition is relative to the monitor origin.
             // With a 40 px taskbar on top, it is (0, 40).
-            if (m.Msg == GetMinMax && m.LParam != IntPtr.Zero) {
-                MinMaxInfo info = (MinMaxInfo)Marshal.PtrToStructure(m.LParam, typeof(MinMaxInfo));
-                Screen screen = Screen.FromHandle(m.HWnd);
-                Rectangle work = screen.WorkingArea;
-                info.maxSize = new Point(work.Width, work.Height);
-                info.maxPosition = new Point(work.Left - screen.Bounds.Left, work.Top - screen.Bounds.Top);
-                Marshal.StructureToPtr(info, m.LParam, false);
-            }
+            if (m.Msg == GetMinMax && m.LParam != IntPtr.Zero) FitMaximizedToWorkArea(ref m);
             if (m.Msg == DpiChangedMessage && sizeButton != null) Arrange();
+        }
+
+        /// <summary>
+        /// Answers WM_GETMINMAXINFO for a borderless window; the game window uses it too.
+        /// </summary>
+        internal static void FitMaximizedToWorkArea(ref Message m) {
+            MinMaxInfo info = (MinMaxInfo)Marshal.PtrToStructure(m.LParam, typeof(MinMaxInfo));
+            Screen screen = Screen.FromHandle(m.HWnd);
+            Rectangle work = screen.WorkingArea;
+            info.maxSize = new Point(work.Width, work.Height);
+            info.maxPosition = new Point(work.Left - screen.Bounds.Left, work.Top - screen.Bounds.Top);
+            Marshal.StructureToPtr(info, m.LParam, false);
         }
     }}

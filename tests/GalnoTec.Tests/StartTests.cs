@@ -139,6 +139,32 @@ namespace GalnoTec.Tests {
             Assert.False(File.Exists(Path.Combine(install, "new.txt")));
         }
 
+        private static string Archive(params string[] entries) {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+            using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+                foreach (string entry in entries)
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(entry == "GalnoTec.exe" ? "new launcher" : entry);
+            return path;
+        }
+
+        private static string ExtractError(string archive, string sha256) {
+            try { LauncherUpdater.ExtractAndValidate(archive, LauncherUpdater.CreateStagingDirectory(), sha256); return null; }
+            catch (InvalidDataException error) { return error.Message; }
+        }
+
+        [Fact]
+        public void UpdateArchiveIsRefusedForEscapingPathsDuplicatesAndAWrongLauncher() {
+            string launcherHash;
+            using (SHA256 sha = SHA256.Create()) launcherHash = BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes("new launcher"))).Replace("-", "");
+            string staging = LauncherUpdater.CreateStagingDirectory();
+            string payload = LauncherUpdater.ExtractAndValidate(Archive("GalnoTec.exe", "data/a.txt"), staging, launcherHash.ToLowerInvariant());
+            Assert.Equal("data/a.txt", File.ReadAllText(Path.Combine(payload, "data", "a.txt")));
+            Assert.Equal("更新包包含非法路径。", ExtractError(Archive("GalnoTec.exe", "../evil.txt"), launcherHash));
+            Assert.Equal("更新包包含重复文件。", ExtractError(Archive("GalnoTec.exe", "a.txt", "A.TXT"), launcherHash));
+            Assert.Equal("更新包缺少登录器主程序。", ExtractError(Archive("other.exe"), launcherHash));
+            Assert.Equal("更新包内登录器校验失败。", ExtractError(Archive("GalnoTec.exe"), new string('0', 64)));
+        }
+
         [Fact]
         public void Job19_RestrictedToolStartedLaterClosesTheLauncher() {
             string tool = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "wireshark");

@@ -17,7 +17,6 @@ namespace PritaTia {
     private static readonly string[] FlashQualities={"Best","High","Low"};
 
     private readonly LaunchDescriptor launch;
-    private readonly string accountUrl;
     private readonly Action<Size> saveSize;
     private readonly AssetProxy proxy;
     private readonly GameCaptionBar caption;
@@ -34,7 +33,6 @@ namespace PritaTia {
 
     internal GameForm(LaunchDescriptor launch,string accountUrl,Size restoredSize,Action<Size> saveSize,AssetProxy proxy) {
       this.launch=launch;
-      this.accountUrl=accountUrl;
       this.saveSize=saveSize;
       this.proxy=proxy;
       dpi=DpiSupport.DpiAt(Cursor.Position);

@@ -107,11 +107,38 @@ namespace GalnoTec.Tests {
                 Ui.Box(form, "注册密码").Text = "secret1";
                 Ui.Box(form, "确认密码").Text = "secret1";
                 Ui.Box(form, "注册验证码").Text = Ui.CaptchaShown(servers, form, "registerCaptchaId");
-                Ui.Find<Button>(form, b => b.Text == "创建账号" && b.Parent.Visible && b.Parent != null && b.Parent.Parent != null && b.Parent.Parent.Parent != null && b.Height > 40).PerformClick();
+                RegisterButton(form).PerformClick();
                 await Ui.Until(() => Ui.Status(form).Text == "账号创建成功，请填写登录验证码进入游戏。", "registration");
                 Assert.Equal(account, Ui.Find<ComboBox>(form, c => c.AccessibleName == "游戏账号").Text);
                 Assert.Equal("secret1", Ui.Box(form, "密码").Text);
                 Assert.True(Ui.Button(form, "进入忍界").Visible);
+            });
+        }
+
+        /// <summary>The registration page's submit button, not the page switch of the same name.</summary>
+        private static Button RegisterButton(Form form) { return Ui.Find<Button>(form, b => b.Text == "创建账号" && b.Visible && b.Height > 40); }
+
+        [Fact]
+        public void RegistrationRefusesBadFieldsAndATakenAccount() {
+            string account = Ui.NewAccount();
+            Ui.Register(servers, account, "secret1");
+            Ui.Run(async delegate {
+                ReferenceMainForm form = await Ui.OpenLauncher();
+                Ui.Button(form, "创建账号").PerformClick();
+                await Ui.Until(() => Ui.CaptchaShown(servers, form, "registerCaptchaId") != null, "registration captcha");
+                Ui.Box(form, "注册账号").Text = account;
+                Ui.Box(form, "注册密码").Text = "secret1";
+                Ui.Box(form, "确认密码").Text = "secret2";
+                Ui.Box(form, "注册验证码").Text = Ui.CaptchaShown(servers, form, "registerCaptchaId");
+                RegisterButton(form).PerformClick();
+                Assert.Equal("账号和密码均需为 3-32 位，两次密码必须一致。", Ui.Status(form).Text);
+                Ui.Box(form, "确认密码").Text = "secret1";
+                Ui.Box(form, "邮箱").Text = "not-an-address";
+                RegisterButton(form).PerformClick();
+                Assert.Equal("邮箱格式不正确。", Ui.Status(form).Text);
+                Ui.Box(form, "邮箱").Text = "";
+                RegisterButton(form).PerformClick();
+                await Ui.Until(() => Ui.Status(form).Text == "该账号已被注册。", "the server's refusal");
             });
         }
 

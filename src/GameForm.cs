@@ -182,13 +182,8 @@ namespace PritaTia {
       Point point=PointToClient(screen);
       if(!ClientRectangle.Contains(point))return 0;
       if(WindowState==FormWindowState.Normal && !fullscreen) {
-        int edge=Math.Max(5,S(6));
-        bool left=point.X<edge,right=point.X>=ClientSize.Width-edge;
-        bool top=point.Y<edge,bottom=point.Y>=ClientSize.Height-edge;
-        if(top)return left?13:right?14:12;
-        if(bottom)return left?16:right?17:15;
-        if(left)return 10;
-        if(right)return 11;
+        int border=ReferenceMainForm.EdgeHit(point,ClientSize,Math.Max(5,S(6)));
+        if(border!=0)return border;
       }
       if(!caption.Visible || !caption.Bounds.Contains(point))return 1;
       Point local=caption.PointToClient(screen);

@@ -807,12 +807,8 @@ namespace PritaTia {
                 // dragged from its edges.
                 int edge = Math.Max(5, (int)Math.Round(
                     6.0 * (currentDpi > 0 ? currentDpi : startupDpi) / 96));
-                bool left = point.X < edge, right = point.X >= ClientSize.Width - edge;
-                bool top = point.Y < edge, bottom = point.Y >= ClientSize.Height - edge;
-                if (top) return left ? 13 : right ? 14 : 12;
-                if (bottom) return left ? 16 : right ? 17 : 15;
-                if (left) return 10;
-                if (right) return 11;
+                int border = EdgeHit(point, ClientSize, edge);
+                if (border != 0) return border;
             }
             // Only the header acts as a caption. Visible buttons inside it report client so they
             // can still be clicked.
@@ -820,6 +816,20 @@ namespace PritaTia {
             Control button = header.GetChildAtPoint(header.PointToClient(screen),
                 GetChildAtPointSkip.Invisible);
             return button is ButtonBase ? 1 : 2;
+        }
+
+        /// <summary>
+        /// The hit code of a resize edge or corner within edge pixels of the client border, or 0;
+        /// the game window uses it too.
+        /// </summary>
+        internal static int EdgeHit(Point point, Size client, int edge) {
+            bool left = point.X < edge, right = point.X >= client.Width - edge;
+            bool top = point.Y < edge, bottom = point.Y >= client.Height - edge;
+            if (top) return left ? 13 : right ? 14 : 12;
+            if (bottom) return left ? 16 : right ? 17 : 15;
+            if (left) return 10;
+            if (right) return 11;
+            return 0;
         }
 
         /// <summary>

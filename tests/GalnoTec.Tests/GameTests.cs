@@ -23,7 +23,7 @@ namespace GalnoTec.Tests {
             string account = Ui.NewAccount();
             Ui.Register(servers, account, "secret1");
             ApiClient api = new ApiClient(Config);
-            string id = MainForm.StringValue(MainForm.DictValue(api.GetCaptchaAsync().Result, "data"), "captchaId", "");
+            string id = Ui.NewCaptcha(api);
             string token = MainForm.StringValue(MainForm.DictValue(api.LoginAsync(account, "secret1", id, servers.Running.CaptchaAnswer(id), false).Result, "data"), "token", "");
             Identity = LaunchIdentity.FromUrl(Convert.ToString(api.EnterGameAsync(token).Result["data"]));
             Runtime = api.RuntimeAsync(Identity.Username, Identity.LaunchToken, Identity.AssetToken).Result;

@@ -101,18 +101,23 @@ namespace GalnoTec.Tests {
             string account = Ui.NewAccount();
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
-                Ui.Button(form, "创建账号").PerformClick();
-                await Ui.Until(() => Ui.CaptchaShown(servers, form, "registerCaptchaId") != null, "registration captcha");
-                Ui.Box(form, "注册账号").Text = account;
-                Ui.Box(form, "注册密码").Text = "secret1";
-                Ui.Box(form, "确认密码").Text = "secret1";
-                Ui.Box(form, "注册验证码").Text = Ui.CaptchaShown(servers, form, "registerCaptchaId");
+                await FillRegistration(form, account, "secret1");
                 RegisterButton(form).PerformClick();
                 await Ui.Until(() => Ui.Status(form).Text == "账号创建成功，请填写登录验证码进入游戏。", "registration");
                 Assert.Equal(account, Ui.Find<ComboBox>(form, c => c.AccessibleName == "游戏账号").Text);
                 Assert.Equal("secret1", Ui.Box(form, "密码").Text);
                 Assert.True(Ui.Button(form, "进入忍界").Visible);
             });
+        }
+
+        /// <summary>Opens the registration page and fills it with password secret1 and the given confirmation.</summary>
+        private async Task FillRegistration(Form form, string account, string confirm) {
+            Ui.Button(form, "创建账号").PerformClick();
+            await Ui.Until(() => Ui.CaptchaShown(servers, form, "registerCaptchaId") != null, "registration captcha");
+            Ui.Box(form, "注册账号").Text = account;
+            Ui.Box(form, "注册密码").Text = "secret1";
+            Ui.Box(form, "确认密码").Text = confirm;
+            Ui.Box(form, "注册验证码").Text = Ui.CaptchaShown(servers, form, "registerCaptchaId");
         }
 
         /// <summary>The registration page's submit button, not the page switch of the same name.</summary>
@@ -124,12 +129,7 @@ namespace GalnoTec.Tests {
             Ui.Register(servers, account, "secret1");
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
-                Ui.Button(form, "创建账号").PerformClick();
-                await Ui.Until(() => Ui.CaptchaShown(servers, form, "registerCaptchaId") != null, "registration captcha");
-                Ui.Box(form, "注册账号").Text = account;
-                Ui.Box(form, "注册密码").Text = "secret1";
-                Ui.Box(form, "确认密码").Text = "secret2";
-                Ui.Box(form, "注册验证码").Text = Ui.CaptchaShown(servers, form, "registerCaptchaId");
+                await FillRegistration(form, account, "secret2");
                 RegisterButton(form).PerformClick();
                 Assert.Equal("账号和密码均需为 3-32 位，两次密码必须一致。", Ui.Status(form).Text);
                 Ui.Box(form, "确认密码").Text = "secret1";

@@ -149,10 +149,15 @@ namespace GalnoTec.Tests {
             return (Label)typeof(ReferenceMainForm).GetField("statusLabel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
+        /// <summary>Fetches a captcha through the launcher's client; returns its id.</summary>
+        internal static string NewCaptcha(ApiClient api) {
+            return MainForm.StringValue(MainForm.DictValue(api.GetCaptchaAsync().Result, "data"), "captchaId", "");
+        }
+
         /// <summary>Creates an account on the stand-in the way the registration page does.</summary>
         internal static void Register(Servers servers, string account, string password) {
             ApiClient api = new ApiClient(new LauncherConfig());
-            string id = MainForm.StringValue(MainForm.DictValue(api.GetCaptchaAsync().Result, "data"), "captchaId", "");
+            string id = NewCaptcha(api);
             Dictionary<string, object> reply = api.RegisterAsync(account, password, "", id, servers.Running.CaptchaAnswer(id)).Result;
             Assert.Equal(0, MainForm.IntValue(reply, "code", 1));
         }

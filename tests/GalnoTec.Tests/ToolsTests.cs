@@ -100,7 +100,7 @@ namespace GalnoTec.Tests {
                 Assert.Contains("密码修改成功", messages.Single());
                 Assert.Equal("密码修改成功，请重新登录。", Ui.Status(form).Text);
                 ApiClient api = new ApiClient(new LauncherConfig());
-                string id = MainForm.StringValue(MainForm.DictValue(await api.GetCaptchaAsync(), "data"), "captchaId", "");
+                string id = Ui.NewCaptcha(api);
                 Dictionary<string, object> login = await api.LoginAsync(account, "changed2", id, servers.Running.CaptchaAnswer(id), false);
                 Assert.Equal(0, MainForm.IntValue(login, "code", 1));
             });

@@ -21,6 +21,8 @@ namespace GameServers {
 
         private const string Letters = "ABCDEFGHJKLMNPQRSTUVWXYZ";
         private readonly object sync = new object();
+        /// <summary>Mono's System.Drawing (libgdiplus) cannot draw text on two threads at once.</summary>
+        private static readonly object drawing = new object();
         private readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> captchas = new Dictionary<string, string>();
         private readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
@@ -150,6 +152,7 @@ namespace GameServers {
             using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(picks);
             foreach (byte pick in picks) answer.Append(Letters[pick % Letters.Length]);
             string image;
+            lock (drawing)
             using (Bitmap bitmap = new Bitmap(120, 42))
             using (Graphics graphics = Graphics.FromImage(bitmap))
             using (Font font = new Font(FontFamily.GenericSansSerif, 20f, FontStyle.Bold))

@@ -31,9 +31,13 @@ namespace GalnoTec.Tests {
                 string first = Ui.CaptchaShown(servers, form, "loginCaptchaId");
                 NotebookChallenge shown = Ui.Find<NotebookChallenge>(form, c => c.Visible);
                 Assert.Equal("四位字母，不分大小写", shown.Text);
+                // On a busy machine the new challenge can arrive before the click returns, so the
+                // shown challenge is read as the page turns to loading.
+                string loading = "not read";
+                shown.TextChanged += delegate { if (shown.Text == "验证码　加载中…") loading = Ui.CaptchaShown(servers, form, "loginCaptchaId"); };
                 Ui.Button(form, "换一张").PerformClick();
                 // The old challenge is dropped at once; a new one replaces it.
-                Assert.Null(Ui.CaptchaShown(servers, form, "loginCaptchaId"));
+                Assert.Null(loading);
                 await Ui.Until(() => Ui.CaptchaShown(servers, form, "loginCaptchaId") != null, "new captcha");
                 Assert.Equal("四位字母，不分大小写", shown.Text);
                 Ui.Button(form, "创建账号").PerformClick();
@@ -104,6 +108,8 @@ namespace GalnoTec.Tests {
                 await FillRegistration(form, account, "secret1");
                 RegisterButton(form).PerformClick();
                 await Ui.Until(() => Ui.Status(form).Text == "账号创建成功，请填写登录验证码进入游戏。", "registration");
+                // The login button keeps its busy text until the fresh login captcha has arrived.
+                await Ui.Until(() => Ui.All(form).OfType<Button>().Any(b => b.Text == "进入忍界"), "login page ready");
                 Assert.Equal(account, Ui.Find<ComboBox>(form, c => c.AccessibleName == "游戏账号").Text);
                 Assert.Equal("secret1", Ui.Box(form, "密码").Text);
                 Assert.True(Ui.Button(form, "进入忍界").Visible);

@@ -37,6 +37,10 @@ namespace GalnoTec.Tests {
         /// its message queue with the first thread that used it.
         /// </summary>
         static Ui() {
+            // System.Drawing opens and closes a display connection of its own when it starts; one
+            // Windows Forms opens at the same moment on another thread can be dropped, so it is
+            // started here first.
+            new System.Drawing.Bitmap(1, 1).Dispose();
             Thread thread = new Thread(delegate() {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 // Under Mono the user32 entry points the controls call are missing (PROJECT.md);

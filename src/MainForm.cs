@@ -167,8 +167,8 @@ namespace PritaTia
                 // The launcher hides only after the game window is shown.
                 activeGame.Show(); Hide();
             } catch (Exception ex) { if (activeAssetProxy != null) { activeAssetProxy.Dispose(); activeAssetProxy = null; } ShowError(VisibleError(ex)); refreshCaptcha = true; }
-            finally { SetBusy(false, messageLabel.Text); }
-            // Runs after any failure in the try, once the finally has cleared the busy state, so
+            finally { if (busy) SetBusy(false, messageLabel.Text); }
+            // Runs after any failure in the try, once the busy state has been cleared, so
             // the next attempt gets a fresh challenge. The catch above has already disposed the
             // proxy started by the failed attempt.
             if (refreshCaptcha) await RefreshCaptchaAsync();

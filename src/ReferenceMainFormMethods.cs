@@ -41,7 +41,10 @@ namespace PritaTia {
                 existing.Token = token; settings.RememberAccount = rememberBox.Checked; settings.AddAccount(account);
                 if (rememberBox.Checked) CredentialVault.Store(account, password); else CredentialVault.Remove(account);
                 settings.Save(); RefreshAccountList();
-                await StartGameAsync(existing); passwordBox.Clear(); SetStatus("登录成功，游戏窗口已启动。", false);
+                await StartGameAsync(existing);
+                // A cancelled server choice leaves the account signed in without a window.
+                if (existing.Window == null) { SetStatus("登录成功，未进入游戏。", false); return; }
+                passwordBox.Clear(); SetStatus("登录成功，游戏窗口已启动。", false);
             } catch (Exception exception) {
                 // connectionStage is advanced by StartGameAsync, so the message names the step
                 // that failed.

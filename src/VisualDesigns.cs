@@ -370,7 +370,12 @@ namespace PritaTia {
                 // A missing file, a file over 128 KiB, or any read or parse failure all yield an
                 // empty vault. A later Store then writes a file holding only the new entry.
                 if(!File.Exists(FilePath) || new FileInfo(FilePath).Length>131072)return new CredentialVaultData();
-                return new JavaScriptSerializer().Deserialize<CredentialVaultData>(File.ReadAllText(FilePath,Encoding.UTF8))??new CredentialVaultData();
+                CredentialVaultData data=new JavaScriptSerializer().Deserialize<CredentialVaultData>(File.ReadAllText(FilePath,Encoding.UTF8))??new CredentialVaultData();
+                // The serializer replaces Passwords with a case-sensitive dictionary, so the entries
+                // are copied into a new instance's; a later duplicate differing in case wins.
+                CredentialVaultData loaded=new CredentialVaultData();
+                foreach(var entry in data.Passwords)loaded.Passwords[entry.Key]=entry.Value;
+                return loaded;
             } catch { return new CredentialVaultData(); }
         }
         private static void Save(CredentialVaultData data) {

@@ -127,7 +127,7 @@ namespace PritaTia {
         readonly ClassicField accountFrame, passwordFrame, captchaFrame;
         readonly ClassicField regAccountFrame, regEmailFrame, regPasswordFrame,
             regConfirmFrame, regCaptchaFrame;
-        readonly Label accountLabel, passLabel, raLabel, reLabel, rpLabel, rcLabel, sessionsTitle;
+        readonly Label accountLabel, passLabel, regAccountLabel, regEmailLabel, regPasswordLabel, regConfirmLabel, sessionsTitle;
         readonly ClassicButton captchaRefresh, regRefresh;
         readonly Label captchaTitle, regCaptchaTitle;
         bool registering, environmentError;
@@ -327,15 +327,15 @@ namespace PritaTia {
                 BackColor = NotebookPaper.Page
             };
             activePanel.Margin = Padding.Empty; loginPanel.Controls.Add(activePanel);
-            raLabel = Caption(registerPanel, "游戏账号（3–32 位）", 10f, NotebookPaper.Ink, true);
+            regAccountLabel = Caption(registerPanel, "游戏账号（3–32 位）", 10f, NotebookPaper.Ink, true);
             regAccount = Entry("注册账号", false); regAccount.MaxLength = 32;
             regAccountFrame = Field(registerPanel, regAccount);
-            reLabel = Caption(registerPanel, "邮箱（选填）", 10f, NotebookPaper.Ink, true);
+            regEmailLabel = Caption(registerPanel, "邮箱（选填）", 10f, NotebookPaper.Ink, true);
             regEmail = Entry("邮箱", false); regEmailFrame = Field(registerPanel, regEmail);
-            rpLabel = Caption(registerPanel, "密码（3–32 位）", 10f, NotebookPaper.Ink, true);
+            regPasswordLabel = Caption(registerPanel, "密码（3–32 位）", 10f, NotebookPaper.Ink, true);
             regPassword = Entry("注册密码", true);
             regPasswordFrame = Field(registerPanel, regPassword);
-            rcLabel = Caption(registerPanel, "确认密码", 10f, NotebookPaper.Ink, true);
+            regConfirmLabel = Caption(registerPanel, "确认密码", 10f, NotebookPaper.Ink, true);
             regConfirm = Entry("确认密码", true);
             regConfirmFrame = Field(registerPanel, regConfirm);
             regCaptchaTitle = Caption(registerPanel, "验证码", 10f, NotebookPaper.Ink, true);
@@ -591,10 +591,10 @@ namespace PritaTia {
                         PageUnits(26));
                 }
             } else {
-                Box(raLabel, 0, 0, panelWidth, 22); Box(regAccountFrame, 0,25,panelWidth,36);
-                Box(reLabel, 0, 72, panelWidth, 22); Box(regEmailFrame, 0,97,panelWidth,36);
-                Box(rpLabel, 0, 144, panelWidth, 22); Box(regPasswordFrame, 0,169,panelWidth,36);
-                Box(rcLabel, 0, 216, panelWidth, 22); Box(regConfirmFrame, 0,241,panelWidth,36);
+                Box(regAccountLabel, 0, 0, panelWidth, 22); Box(regAccountFrame, 0,25,panelWidth,36);
+                Box(regEmailLabel, 0, 72, panelWidth, 22); Box(regEmailFrame, 0,97,panelWidth,36);
+                Box(regPasswordLabel, 0, 144, panelWidth, 22); Box(regPasswordFrame, 0,169,panelWidth,36);
+                Box(regConfirmLabel, 0, 216, panelWidth, 22); Box(regConfirmFrame, 0,241,panelWidth,36);
                 Box(regCaptchaTitle, 1, 288, panelWidth - 76, 22);
                 Box(regRefresh, panelWidth - 71, 285, 71, 25);
                 Box(regCaptchaQuestion, 0, 314, phraseSlotWidth, 39);

@@ -33,7 +33,7 @@ namespace PritaTia {
             if(File.Exists(logoPath)){
                 // Copying into a new Bitmap releases the file, which Image.FromFile would
                 // otherwise keep locked.
-                using(Image o=Image.FromFile(logoPath)) logo=new Bitmap(o);
+                using(Image source=Image.FromFile(logoPath)) logo=new Bitmap(source);
             }
             LoadSlide(folder,"ramen-morning.jpg","一乐开张啦","鸣人和雏田的一乐拉面");
             LoadSlide(folder,"sand-sculpture.jpg","沙子捏的小狸猫","我爱罗与手鞠 · 砂隐村");
@@ -165,7 +165,7 @@ namespace PritaTia {
                 g.DrawImage(logo,new Rectangle(logoLeft,logoTop,logoWidth,logoWidth*logo.Height/logo.Width));
             }
             bool narrow=b.Width<Px(440,scale);
-            int pad=Px(narrow?12:20,scale),textFont=Px(narrow?10:12,scale),nameFont=Px(narrow?20:24,scale);
+            int pad=Px(narrow?12:20,scale),locationSize=Px(narrow?10:12,scale),nameSize=Px(narrow?20:24,scale);
             int textLeft=pad+Px(14,scale);
             // The caption text stops short of the previous-slide arrow whenever the arrows are
             // shown.
@@ -182,8 +182,8 @@ namespace PritaTia {
                 new Point(pad,imageHeight+markHeight)});
             TextFormatFlags flags=TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|
                 TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding;
-            using(Font nameFont2=new Font("KaiTi",nameFont,FontStyle.Bold,GraphicsUnit.Pixel))
-            using(Font locationFont=new Font("Microsoft YaHei UI",textFont,FontStyle.Regular,GraphicsUnit.Pixel)) {
+            using(Font nameFont=new Font("KaiTi",nameSize,FontStyle.Bold,GraphicsUnit.Pixel))
+            using(Font locationFont=new Font("Microsoft YaHei UI",locationSize,FontStyle.Regular,GraphicsUnit.Pixel)) {
                 if(slides.Count>1 && !narrow){
                     int dot=Px(5,scale),step=Px(10,scale),span=slides.Count*step;
                     // The dots end at textRight. For example, 3 slides at scale 1 span 30 px, and
@@ -197,7 +197,7 @@ namespace PritaTia {
                     textRight=first-Px(8,scale);
                 }
                 Rectangle nameRect=new Rectangle(textLeft,top,Math.Max(1,textRight-textLeft),nameBand);
-                TextRenderer.DrawText(g,slide.Name,nameFont2,nameRect,Ink,flags);
+                TextRenderer.DrawText(g,slide.Name,nameFont,nameRect,Ink,flags);
                 Rectangle locationRect=new Rectangle(textLeft,nameRect.Bottom,nameRect.Width,locationBand);
                 TextRenderer.DrawText(g,slide.Location,locationFont,locationRect,Caption,flags);
             }

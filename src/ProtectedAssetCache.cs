@@ -20,7 +20,7 @@ internal sealed class ProtectedAssetCache {
   /// </summary>
   private const int MaxPayloadBytes = 48 * 1024 * 1024;
   private const int MaxBlobBytes = MaxPayloadBytes + 16 * 1024;
-  private const long DefaultLimit = 1024L * 1024L * 1024L;
+  internal const long DefaultLimit = 1024L * 1024L * 1024L;
   private static readonly object FileLock = new object();
   /// <summary>
   /// Readers use Interlocked.Read, so they can see it without taking the lock.

@@ -379,7 +379,7 @@ namespace PritaTia {
             }
             // Clear the protected encrypted cache with the player stopped.
             int protectedFailed; int protectedCleared = new ProtectedAssetCache(new Uri(config.GameBaseUrl),
-                null, 1073741824L).Clear(out protectedFailed); failed += protectedFailed;
+                null, ProtectedAssetCache.DefaultLimit).Clear(out protectedFailed); failed += protectedFailed;
             SetStatus("缓存清理完成：加密资源 " + protectedCleared + " 个，Flash目录 " + cleared + "，失败 " + failed + "。下次进入游戏将重新校验并下载资源。", failed > 0);
         }
 

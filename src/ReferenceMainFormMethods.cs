@@ -95,8 +95,7 @@ namespace PritaTia {
             // Until the window holds the proxy, any failure disposes it here. After that, the
             // window's FormClosed handler does.
             try {
-                string playerQuality = settings.Quality;
-                LaunchDescriptor launchConfiguration = LaunchDescriptor.Build(config, runtime, identity, playerQuality, proxy.LocalBaseUrl);
+                LaunchDescriptor launchConfiguration = LaunchDescriptor.Build(config, runtime, identity, settings.Quality, proxy.LocalBaseUrl);
                 launchConfiguration.RenderMode = settings.RenderMode;
                 launchConfiguration.BackgroundEnergySaving = settings.BackgroundEnergySaving;
                 launchConfiguration.ScalePercent = SceneZoom.Load(settings.ScalePercent);

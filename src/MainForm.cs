@@ -312,8 +312,8 @@ namespace PritaTia
             candidate = (candidate ?? "").Trim().Trim('"');
             if (candidate.Length != 0 && File.Exists(candidate) && seen.Add(candidate)) result.Add(candidate);
         }
-        private static Label LabelOf(string text, float size, FontStyle style, Color color) { var l=new Label{Text=text,AutoSize=true,BackColor=Color.Transparent,ForeColor=color,Font=new Font("Microsoft YaHei UI",size,style)}; return l; }
-        private static Label FieldLabel(string text, int top) { var l=LabelOf(text,9.5F,FontStyle.Regular,Color.FromArgb(219,210,198)); l.Location=new Point(35,top); return l; }
+        private static Label LabelOf(string text, float size, FontStyle style, Color color) { return new Label{Text=text,AutoSize=true,BackColor=Color.Transparent,ForeColor=color,Font=new Font("Microsoft YaHei UI",size,style)}; }
+        private static Label FieldLabel(string text, int top) { var label=LabelOf(text,9.5F,FontStyle.Regular,Color.FromArgb(219,210,198)); label.Location=new Point(35,top); return label; }
         private static TextBox InputBox(bool password) { return new TextBox { BorderStyle=BorderStyle.FixedSingle,BackColor=Color.FromArgb(31,31,34),ForeColor=Color.White,Font=new Font("Microsoft YaHei UI",12F),UseSystemPasswordChar=password,MaxLength=password?32:32767 }; }
         private static Button PrimaryButton(string text, Point point, Size size) { return new Button{Text=text,Location=point,Size=size,FlatStyle=FlatStyle.Flat,BackColor=Color.FromArgb(210,82,30),ForeColor=Color.White,Cursor=Cursors.Hand,Font=new Font("Microsoft YaHei UI",13F,FontStyle.Bold),FlatAppearance={BorderColor=Color.FromArgb(255,171,73),MouseOverBackColor=Color.FromArgb(235,101,35)}}; }
         private static Button SmallButton(string text, Point point, Size size) { return new Button{Text=text,Location=point,Size=size,FlatStyle=FlatStyle.Flat,BackColor=Color.FromArgb(67,58,52),ForeColor=Color.White,Cursor=Cursors.Hand,FlatAppearance={BorderColor=Color.FromArgb(129,103,81)}}; }

@@ -56,7 +56,7 @@ internal sealed class PortalShortcut : Button {
       g.FillPath(fill,outer); g.DrawPath(main,outer); g.DrawPath(inner,innerPath);
     }
     float left=Math.Min(h*.24f,w*.068f),artSize=Math.Min(h*.85f,w*.27f),arrow=Math.Min(h*.16f,w*.069f);
-    float rightFlower=w-left,labelStart=art==null?left:left+artSize+Math.Max(4f,s*8f),labelEnd=rightFlower-arrow-Math.Max(3f,s*7f),labelWidth=Math.Max(1f,labelEnd-labelStart);
+    float arrowEnd=w-left,labelStart=art==null?left:left+artSize+Math.Max(4f,s*8f),labelEnd=arrowEnd-arrow-Math.Max(3f,s*7f),labelWidth=Math.Max(1f,labelEnd-labelStart);
     // Each character is allowed about 1.1 font heights of label width. The result is capped by
     // 27*s and by 32% of the height, with a 7 px floor. For example, a label width of 94 with 4
     // characters gives (94-6)/4.4 = 20 px.
@@ -86,13 +86,13 @@ internal sealed class PortalShortcut : Button {
     // title is ellipsised, the gap check below fails and no line is drawn.
     Size labelSize=TextRenderer.MeasureText(g,Text,labelFont,Size.Empty,TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|TextFormatFlags.NoPadding);
     float titleEnd=labelStart+labelSize.Width+12f*s;
-    float arrowStart=rightFlower-arrow;
+    float arrowStart=arrowEnd-arrow;
     // The guide line appears only when the gap is wider than 28*s.
     if (arrowStart-titleEnd>28f*s) using (Pen faint=new Pen(Color.FromArgb(58,outline),Math.Max(.8f,s*.7f))) g.DrawLine(faint,titleEnd,mid,arrowStart-10f*s,mid);
-    using (Pen flower=new Pen(outline,Math.Max(1.15f,s*1.35f))) {
+    using (Pen arrowPen=new Pen(outline,Math.Max(1.15f,s*1.35f))) {
       float r=arrow*.5f;
-      g.DrawLine(flower,arrowStart,mid+r,rightFlower,mid-r);
-      g.DrawLines(flower,new PointF[]{new PointF(arrowStart,mid-r),new PointF(rightFlower,mid-r),new PointF(rightFlower,mid+r)});
+      g.DrawLine(arrowPen,arrowStart,mid+r,arrowEnd,mid-r);
+      g.DrawLines(arrowPen,new PointF[]{new PointF(arrowStart,mid-r),new PointF(arrowEnd,mid-r),new PointF(arrowEnd,mid+r)});
     }
     if (Focused && ShowFocusCues) ControlPaint.DrawFocusRectangle(g,Rectangle.Inflate(ClientRectangle,-(int)(border+3),-(int)(border+3)),textColor,c2);
   }

@@ -74,7 +74,7 @@ namespace PritaTia
         /// 524288 bytes, checked against both the declared and the actual response length.
         /// </summary>
         private const int MaxResponseBytes = 512 * 1024;
-        private static readonly int[] kAllowedLocalPorts =
+        private static readonly int[] AllowedLocalPorts =
             new[] { 13001, 13002, 13005, 8899, 19380 };
 
         internal ApiClient(LauncherConfig configValue)
@@ -474,7 +474,7 @@ namespace PritaTia
             // Every supported endpoint is loopback-only.
             if (uri.Scheme != Uri.UriSchemeHttp ||
                 uri.Host != "127.0.0.1" ||
-                Array.IndexOf(kAllowedLocalPorts, uri.Port) < 0 ||
+                Array.IndexOf(AllowedLocalPorts, uri.Port) < 0 ||
                 uri.UserInfo.Length != 0)
             {
                 throw new InvalidDataException("本地版只允许连接本机官网和游戏服务。");

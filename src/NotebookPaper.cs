@@ -113,7 +113,7 @@ namespace PritaTia
                 // Icon coordinates are in 42 px design units; the transform scales them and the
                 // pen widths alike.
                 GraphicsState s = g.Save(); g.TranslateTransform(8 * scale, 6.5f * scale); g.ScaleTransform(scale, scale);
-                using (SolidBrush sn = new SolidBrush(band)) { g.FillEllipse(sn, 1, 1, 25, 25); g.FillEllipse(sn, 4, 1, 25, 23); }
+                using (SolidBrush spot = new SolidBrush(band)) { g.FillEllipse(spot, 1, 1, 25, 25); g.FillEllipse(spot, 4, 1, 25, 23); }
                 using (Pen vector = Line(Ink, 1.45f))
                 {
                     if (pass)
@@ -294,7 +294,7 @@ namespace PritaTia
             using (GraphicsPath plaque = NotebookPaper.Slip(s, 1.8f * s, w - 2.5f * s, h - 4.3f * s, 5 * s))
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(248, 230, 181))) using (Pen line = new Pen(Color.FromArgb(168, 130, 77), Math.Max(1, s)))
             { g.FillPath(fill, plaque); g.DrawPath(line, plaque); }
-            using (Pen ownerNotch = new Pen(Color.FromArgb(173, 137, 89), Math.Max(1, s))) { ownerNotch.DashStyle = DashStyle.Dot; g.DrawLine(ownerNotch, 11 * s, 6 * s, 11 * s, h - 7 * s); g.DrawLine(ownerNotch, w - 9 * s, 6 * s, w - 9 * s, h - 7 * s); }
+            using (Pen perforation = new Pen(Color.FromArgb(173, 137, 89), Math.Max(1, s))) { perforation.DashStyle = DashStyle.Dot; g.DrawLine(perforation, 11 * s, 6 * s, 11 * s, h - 7 * s); g.DrawLine(perforation, w - 9 * s, 6 * s, w - 9 * s, h - 7 * s); }
             // Page-coloured ovals cut half-round notches at mid-height on both sides.
             using (SolidBrush paper = new SolidBrush(NotebookPaper.Page)) { g.FillEllipse(paper, -2.8f * s, h * .5f - 3f * s, 6.7f * s, 6f * s); g.FillEllipse(paper, w - 3.6f * s, h * .5f - 3f * s, 6.7f * s, 6f * s); }
             if (challengeImage != null)

@@ -433,7 +433,7 @@ namespace PritaTia {
             registerPanel.Visible = register; loginPanel.Visible = !register;
             pageTitle.Text = register ? "创建账号" : "账号登录"; tabSwitch.Text = register ? "返回登录" : "创建账号";
             tabSwitch.AccessibleName = tabSwitch.Text;
-            AcceptButton = register ? (IButtonControl)registerSubmit : loginButton;
+            AcceptButton = register ? registerSubmit : loginButton;
             // Switching pages replaces any page-specific message with the last environment status.
             SetStatus(environmentText, environmentError);
             scroll.AutoScrollPosition = Point.Empty; Arrange();

@@ -119,7 +119,7 @@ namespace PritaTia {
             }
             // Only Tools tickets carry the check mark near their right end.
             if (!news) {
-                using (Pen mark = Line(Ink, 1.7F)) { g.DrawLines(mark, new PointF[] { new PointF(w - 13, 14), new PointF(w - 10, 17), new PointF(w - 7, 13.8F) }); }
+                using (Pen check = Line(Ink, 1.7F)) { g.DrawLines(check, new PointF[] { new PointF(w - 13, 14), new PointF(w - 10, 17), new PointF(w - 7, 13.8F) }); }
             }
         }
         internal static void DrawScroll(Graphics g) {
@@ -197,10 +197,10 @@ namespace PritaTia {
                 FillOutline(g, stamp, fill, Color.FromArgb(130, 96, 73), 1.35F);
             }
             // A light arc on the upper left as a highlight.
-            using (Pen mark = Line(Vanilla, 1.25F)) { g.DrawArc(mark, 4.5F, 4.5F, 19, 18, 205, 51); }
+            using (Pen highlight = Line(Vanilla, 1.25F)) { g.DrawArc(highlight, 4.5F, 4.5F, 19, 18, 205, 51); }
             using (Pen ink = Line(Ink, 1.9F)) {
-                if (this.mark == ChromeMark.Minimize) { g.DrawLine(ink, 9.1F, 15.7F, 18.8F, 15.4F); }
-                else if (this.mark == ChromeMark.Close) { g.DrawLine(ink, 10.2F, 9.8F, 18.1F, 18.1F); g.DrawLine(ink, 18, 9.6F, 10.1F, 18.2F); }
+                if (mark == ChromeMark.Minimize) { g.DrawLine(ink, 9.1F, 15.7F, 18.8F, 15.4F); }
+                else if (mark == ChromeMark.Close) { g.DrawLine(ink, 10.2F, 9.8F, 18.1F, 18.1F); g.DrawLine(ink, 18, 9.6F, 10.1F, 18.2F); }
                 else if (!Maximized) { g.DrawPolygon(ink, new PointF[] { new PointF(9.5F, 9.4F), new PointF(18.4F, 9.1F), new PointF(18.7F, 18.2F), new PointF(9.7F, 18.5F) }); }
                 else {
                     g.DrawLines(ink, new PointF[] { new PointF(11, 9.6F), new PointF(11, 8.1F), new PointF(19.8F, 8.1F), new PointF(19.8F, 16.2F), new PointF(18, 16.2F) });

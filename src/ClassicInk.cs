@@ -12,9 +12,9 @@ namespace PritaTia {
         internal static readonly Color Muted = Color.FromArgb(80, 98, 103);
         internal static readonly Color Rule = Color.FromArgb(174, 194, 190);
         /// <summary>
-        /// Despite its name, this is the hover fill of the close button.
+        /// The hover fill of the close button.
         /// </summary>
-        internal static readonly Color Red = Color.FromArgb(36, 98, 113);
+        internal static readonly Color CloseHover = Color.FromArgb(36, 98, 113);
 
         /// <summary>
         /// Returns a new Font on every call.
@@ -86,7 +86,7 @@ namespace PritaTia {
                 NotebookPaper.DrawAction(this, e.Graphics, kind, scrollSkin, hot, down, Focused && ShowFocusCues);
                 return;
             }
-            Color fill = hot ? kind == ClassicAction.Close ? ClassicInk.Red : Color.FromArgb(50, 65, 73) : BackColor;
+            Color fill = hot ? kind == ClassicAction.Close ? ClassicInk.CloseHover : Color.FromArgb(50, 65, 73) : BackColor;
             Color mark = ClassicInk.White;
             Graphics g = e.Graphics;
             g.Clear(fill);

@@ -56,7 +56,7 @@ namespace GalnoTec.Tests {
         private static readonly byte[] Movie = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www", "game", "Main.swf"));
 
         [Fact]
-        public void Job21_MovieIsServedThroughTheProxyAndRevalidatedFromTheCache() {
+        public void MovieIsServedThroughTheProxyAndRevalidatedFromTheCache() {
             using (Launch launch = new Launch(servers)) {
                 Assert.StartsWith(launch.Proxy.LocalBaseUrl, launch.Descriptor.Movie);
                 HttpWebResponse first = Launch.Get(launch.Descriptor.Movie);
@@ -119,7 +119,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job20_GameWindowIsBuiltFromTheLaunchAndStopsWhereMonoCannotHostFlash() {
+        public void GameWindowIsBuiltFromTheLaunchAndStopsWhereMonoCannotHostFlash() {
             using (Launch launch = new Launch(servers)) {
                 launch.Descriptor.ScalePercent = 125;
                 Ui.Run(async delegate {
@@ -141,7 +141,7 @@ namespace GalnoTec.Tests {
         public OfflineGameTests(Servers value) { servers = value; }
 
         [Fact]
-        public void Job21_CachedMovieIsStillServedWithTheGameServerStopped() {
+        public void CachedMovieIsStillServedWithTheGameServerStopped() {
             using (Launch launch = new Launch(servers)) {
                 byte[] online = Launch.Body(Launch.Get(launch.Descriptor.Movie));
                 servers.Running.StopGameServer();

@@ -16,7 +16,7 @@ namespace GalnoTec.Tests {
         private static int ActiveCount(Form form) { return int.Parse(Ui.Find<Label>(form, l => l.Text.EndsWith(" / 2")).Text.Split(' ')[0]); }
 
         [Fact]
-        public void Job03_OpeningShowsTheEnvironmentStatus() {
+        public void OpeningShowsTheEnvironmentStatus() {
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
                 Assert.Equal("已连接，可以登录。", Ui.Status(form).Text);
@@ -24,11 +24,10 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job04_CaptchaIsShownAndRefreshedOnBothPages() {
+        public void CaptchaIsShownAndRefreshedOnBothPages() {
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
                 await Ui.Until(() => Ui.CaptchaShown(servers, form, "loginCaptchaId") != null, "login captcha");
-                string first = Ui.CaptchaShown(servers, form, "loginCaptchaId");
                 NotebookChallenge shown = Ui.Find<NotebookChallenge>(form, c => c.Visible);
                 Assert.Equal("四位字母，不分大小写", shown.Text);
                 // On a busy machine the new challenge can arrive before the click returns, so the
@@ -47,7 +46,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job05_LoginRemembersTheAccountAndReachesTheGameWindow() {
+        public void LoginRemembersTheAccountAndReachesTheGameWindow() {
             string account = Ui.NewAccount();
             Ui.Register(servers, account, "secret1");
             Ui.Run(async delegate {
@@ -64,7 +63,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job05_FieldChecksWrongCaptchaAndWrongPasswordAreReported() {
+        public void FieldChecksWrongCaptchaAndWrongPasswordAreReported() {
             string account = Ui.NewAccount();
             Ui.Register(servers, account, "secret1");
             Ui.Run(async delegate {
@@ -101,7 +100,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job06_RegistrationReturnsToLoginPrefilled() {
+        public void RegistrationReturnsToLoginPrefilled() {
             string account = Ui.NewAccount();
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
@@ -149,7 +148,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job07_SignedInRowLogsOutAndTheServerRevokesTheToken() {
+        public void SignedInRowLogsOutAndTheServerRevokesTheToken() {
             string account = Ui.NewAccount();
             Ui.Register(servers, account, "secret1");
             Ui.Run(async delegate {
@@ -163,7 +162,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job08_SavedAccountFillsItsPasswordAndCanBeRemoved() {
+        public void SavedAccountFillsItsPasswordAndCanBeRemoved() {
             string older = Ui.NewAccount(), recent = Ui.NewAccount();
             ReferenceSettings settings = ReferenceSettings.Load();
             settings.AddAccount(older); settings.AddAccount(recent); settings.Save();

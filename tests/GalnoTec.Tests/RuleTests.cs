@@ -9,7 +9,7 @@ using PritaTia;
 using Xunit;
 
 namespace GalnoTec.Tests {
-    /// <summary>The rules the jobs rest on, each where it can fail.</summary>
+    /// <summary>The launcher's rules, each where it can fail.</summary>
     public sealed class RuleTests {
         private const string Token = "0123456789abcdef0123";
 

@@ -42,7 +42,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job01_StartRemovesObsoleteFilesPassesTheChecksAndStopsAtTheFlashRuntime() {
+        public void StartRemovesObsoleteFilesPassesTheChecksAndStopsAtTheFlashRuntime() {
             string folder = CopyLauncher(), data = Path.Combine(folder, "data");
             File.WriteAllText(Path.Combine(folder, "update-delete.txt"), "left over");
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "GalnoTec.exe") + "\"") { UseShellExecute = false };
@@ -62,7 +62,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job01_IntegrityCheckFailsOnAChangedLauncherOrFlashControl() {
+        public void IntegrityCheckFailsOnAChangedLauncherOrFlashControl() {
             string folder = CopyLauncher();
             Assert.StartsWith("True", VerifyIn(folder));
             File.AppendAllText(Path.Combine(folder, "Runtime", "Flash", "Flash.ocx"), "x");
@@ -105,7 +105,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job02_ApplyModeReplacesDeletesAndRestartsTheLauncher() {
+        public void ApplyModeReplacesDeletesAndRestartsTheLauncher() {
             string install, payload;
             Stage(out install, out payload);
             string sha256 = Sha256(Path.Combine(payload, "GalnoTec.exe"));
@@ -166,7 +166,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job19_RestrictedToolStartedLaterClosesTheLauncher() {
+        public void RestrictedToolStartedLaterClosesTheLauncher() {
             string tool = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "wireshark");
             Directory.CreateDirectory(Path.GetDirectoryName(tool));
             File.Copy("/bin/sleep", tool);

@@ -20,7 +20,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job09_GraphicsSettingsAreSavedForTheNextLaunch() {
+        public void GraphicsSettingsAreSavedForTheNextLaunch() {
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
                 Ui.WhenShown<GraphicsSettingsForm>(dialog => {
@@ -41,7 +41,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job10_ResourceRouteDialogChecksAgain() {
+        public void ResourceRouteDialogChecksAgain() {
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
                 string shown = null;
@@ -60,7 +60,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job11_DiagnosticsPassEveryCheckButTheRegistry() {
+        public void DiagnosticsPassEveryCheckButTheRegistry() {
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
                 string[] rows = null;
@@ -78,7 +78,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job12_ChangePasswordForTheSignedInAccount() {
+        public void ChangePasswordForTheSignedInAccount() {
             string account = Ui.NewAccount();
             Ui.Register(servers, account, "secret1");
             Ui.Run(async delegate {
@@ -107,7 +107,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job13_ClearCachesEmptiesTheProtectedCacheAndIsRefusedWhileAGameRuns() {
+        public void ClearCachesEmptiesTheProtectedCacheAndIsRefusedWhileAGameRuns() {
             string account = Ui.NewAccount();
             Ui.Register(servers, account, "secret1");
             ProtectedAssetCache cache = new ProtectedAssetCache(new Uri(new LauncherConfig().GameBaseUrl));
@@ -128,7 +128,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job14_CheckForUpdatesAnswersWithTheManualUpdateMessage() {
+        public void CheckForUpdatesAnswersWithTheManualUpdateMessage() {
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
                 List<string> messages = new List<string>();
@@ -140,7 +140,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job15_PortalPagesAreHandedToTheBrowser() {
+        public void PortalPagesAreHandedToTheBrowser() {
             List<string> messages = new List<string>();
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
@@ -162,7 +162,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job16_NewsDialogListsTheGameHotkeys() {
+        public void NewsDialogListsTheGameHotkeys() {
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
                 string text = null;
@@ -176,7 +176,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job17_ZoomAndCloseWithTheRunningGamesPrompt() {
+        public void ZoomAndCloseWithTheRunningGamesPrompt() {
             string account = Ui.NewAccount();
             Ui.Register(servers, account, "secret1");
             Ui.Run(async delegate {
@@ -201,7 +201,7 @@ namespace GalnoTec.Tests {
         }
 
         [Fact]
-        public void Job18_PosterTurnsAndTheBadgeCopiesTheGroupNumber() {
+        public void PosterTurnsAndTheBadgeCopiesTheGroupNumber() {
             Ui.Run(async delegate {
                 ReferenceMainForm form = await Ui.OpenLauncher();
                 ClassicPoster poster = Ui.Find<ClassicPoster>(form, p => true);

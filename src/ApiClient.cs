@@ -780,7 +780,7 @@ namespace PritaTia
                 var routes = WebsiteRoutes("user/captcha" + query, PreferredWebsiteRouteName());
                 var pending = new List<Task<CaptchaResult>>();
                 pending.Add(FetchCaptchaAsync(new WebsiteRoute(
-                    new Uri(new Uri("http://127.0.0.1:13002/"), "user/captcha" + query), false, "portal"), 350, race.Token));
+                    new Uri(new Uri(LauncherConfig.PortalBaseUrl), "user/captcha" + query), false, "portal"), 350, race.Token));
                 for (var index = 0; index < routes.Length; index++)
                 {
                     pending.Add(FetchCaptchaAsync(routes[index],

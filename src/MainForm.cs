@@ -91,7 +91,7 @@ namespace PritaTia
             loginButton = PrimaryButton("进入游戏", new Point(34, 370), new Size(337, 48)); loginButton.Click += (sender, e) => LoginClicked(); card.Controls.Add(loginButton);
             messageLabel = LabelOf("", 9F, FontStyle.Regular, Color.FromArgb(255, 176, 111)); messageLabel.Location = new Point(486, 482); messageLabel.MaximumSize = new Size(245, 40); backdrop.Controls.Add(messageLabel);
             var diagnostics = GhostButton("环境自检", new Point(746, 482), new Size(90, 36)); diagnostics.Click += (sender, e) => { using (var form = new DiagnosticsForm(config, api)) form.ShowDialog(this); }; backdrop.Controls.Add(diagnostics);
-            var register = GhostButton("注册", new Point(500, 35), new Size(78, 36)); register.Click += (sender, e) => OpenUrl(new Uri(new Uri("http://127.0.0.1:13002/"), "register").AbsoluteUri); backdrop.Controls.Add(register);
+            var register = GhostButton("注册", new Point(500, 35), new Size(78, 36)); register.Click += (sender, e) => OpenUrl(new Uri(new Uri(LauncherConfig.PortalBaseUrl), "register").AbsoluteUri); backdrop.Controls.Add(register);
             var refresh = GhostButton("刷新", new Point(586, 35), new Size(78, 36)); refresh.Click += async (sender, e) => await RefreshHealthAsync(); backdrop.Controls.Add(refresh);
             changePasswordButton = GhostButton("改密", new Point(672, 35), new Size(78, 36)); changePasswordButton.Enabled = false; changePasswordButton.Click += (sender, e) => OpenChangePassword(); backdrop.Controls.Add(changePasswordButton);
             var repair = GhostButton("修复", new Point(758, 35), new Size(78, 36)); repair.Click += (sender, e) => RunFlashInstaller(); backdrop.Controls.Add(repair);
@@ -157,7 +157,7 @@ namespace PritaTia
                 var launch = LaunchDescriptor.Build(config, runtime, identity, settings.Quality, activeAssetProxy.LocalBaseUrl);
                 passwordBox.Clear(); captchaBox.Clear();
                 SetBusy(false, "登录成功，游戏窗口已启动。");
-                activeGame = new GameForm(launch, "http://127.0.0.1:13002/", Size.Empty, null, activeAssetProxy);
+                activeGame = new GameForm(launch, LauncherConfig.PortalBaseUrl, Size.Empty, null, activeAssetProxy);
                 // Closing the game disposes the proxy and restores the launcher, which makes a new
                 // login possible.
                 activeGame.FormClosed += (s, ev) => {

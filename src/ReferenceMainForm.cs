@@ -216,7 +216,7 @@ namespace PritaTia {
                 "Assets", "Classic", "purse.png"), false);
             lucky.Click += delegate { OpenLuckyTreasure(); };
             sponsor.Click += delegate {
-                MainForm.OpenUrl("http://127.0.0.1:13002/recharge.html#deposit");
+                MainForm.OpenUrl(LauncherConfig.PortalSponsorUrl);
             };
             shortcutStrip.Controls.Add(lucky); shortcutStrip.Controls.Add(sponsor);
             hints.SetToolTip(lucky, "打开官网的幸运夺宝");
@@ -238,7 +238,7 @@ namespace PritaTia {
             var passwordUtility = AddTool("修改密码", OpenPasswordChange);
             var cacheUtility = AddTool("清理缓存", ClearCaches); toolsMenu.Items.Add(new ToolStripSeparator()); var updateUtility = AddTool("检查更新",
                 async delegate { await CheckForUpdatesAsync(false); }); AddTool("官方网站",
-                delegate { MainForm.OpenUrl("http://127.0.0.1:13002/"); });
+                delegate { MainForm.OpenUrl(LauncherConfig.PortalBaseUrl); });
             lucky.TabIndex = 0; sponsor.TabIndex = 1;
             utilities = new[] {
                 new LauncherUtility(passwordUtility, 0),

@@ -107,7 +107,7 @@ namespace PritaTia {
                         Math.Max(U(640), (int)Math.Round(settings.GameWindowWidth * startupDpi / (double)settings.GameWindowDpi)),
                         Math.Max(U(480), (int)Math.Round(settings.GameWindowHeight * startupDpi / (double)settings.GameWindowDpi)))
                     : Size.Empty;
-                GameForm window = new GameForm(launchConfiguration, "http://127.0.0.1:13002/", restoredGameSize,
+                GameForm window = new GameForm(launchConfiguration, LauncherConfig.PortalBaseUrl, restoredGameSize,
                     delegate(Size size) {
                         settings.GameWindowWidth = size.Width;
                         settings.GameWindowHeight = size.Height;
@@ -546,7 +546,7 @@ namespace PritaTia {
         }
 
         void ShowUnavailableFeature(string title, string message) { MessageBox.Show(message, title, MessageBoxButtons.OK, MessageBoxIcon.Information); }
-        void OpenLuckyTreasure() { MainForm.OpenUrl("http://127.0.0.1:13002/lottery.html"); }
+        void OpenLuckyTreasure() { MainForm.OpenUrl(LauncherConfig.PortalLotteryUrl); }
 
         void SetBusy(bool value, string text) {
             busy = value; loginButton.Enabled = !value; registerSubmit.Enabled = !value; tabSwitch.Enabled = !value;

@@ -254,7 +254,7 @@ namespace PritaTia {
                 .Version.ToString(3), 9f, ClassicInk.Muted);
             community = new CommunityBadge();
             footer.Controls.Add(community);
-            hints.SetToolTip(community, "点击复制 QQ 群号 " + CommunityBadge.Number);
+            hints.SetToolTip(community, CommunityBadge.Description);
             statusLabel = Caption(footer, "正在连接本地服务…", 9f,
                 ClassicInk.Muted);
             statusLabel.TextChanged += delegate {

@@ -262,7 +262,7 @@ namespace PritaTia {
         /// "123456789" becomes "123 456 789".
         /// </summary>
         private static readonly string DisplayNumber=Number.Insert(6," ").Insert(3," ");
-        private const string Description="点击复制 QQ 群号 "+Number;
+        internal const string Description="点击复制 QQ 群号 "+Number;
         private static readonly Color Red=Color.FromArgb(153,75,53), Green=Color.FromArgb(47,83,66), Sepia=Color.FromArgb(111,82,57);
         private readonly Timer feedbackTimer=new Timer { Interval=1850 };
         private string feedback; private bool hover;
